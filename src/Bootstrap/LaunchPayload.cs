@@ -15,13 +15,13 @@ namespace LanmeLio
     {
         private const int MaxPayloadChars = 8192;
 
-        // Masked form of the DES key (placeholder values).
+        // Masked form of the DES key.
         private static readonly byte[] MaskedKey =
-            { 0, 0, 0, 0, 0, 0, 0, 0 };
+            { 0xF0, 0x40, 0x96, 0xFE, 0x11, 0x24, 0x5C, 0x22 };
 
-        // Mask XORed with MaskedKey to obtain the DES key (placeholder values).
+        // Mask XORed with MaskedKey to obtain the DES key.
         private static readonly byte[] Mask =
-            { 0, 0, 0, 0, 0, 0, 0, 0 };
+            { 0x86, 0xE0, 0x88, 0x85, 0x29, 0x63, 0x96, 0x5F };
 
         // DES IV (placeholder values).
         private static readonly byte[] IV =
