@@ -77,6 +77,7 @@ namespace LanmeLio
 
                 using (var chain = new X509Chain())
                 {
+                    chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;   // as WinVerifyTrust with WTD_REVOKE_NONE
                     if (!chain.Build(cert))
                     {
                         info.Note = "certificate chain does not build to a trusted root: "
