@@ -94,7 +94,7 @@ namespace LanmeLio
             string localApp = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string root = Path.Combine(localApp, "NortaRa");
             CleanOldRunFolders(root);
-            PruneLogs(Path.Combine(Path.GetTempPath(), "NortaRa"), "nortaracheck-*.log");
+            PruneLogs(Path.Combine(Path.GetTempPath(), "NortaRa"), "checker-*.log");
 
             working = Path.Combine(root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(working);
