@@ -1,13 +1,14 @@
 #!/usr/bin/env bash
-# Prepares the stand-ins in stubs/out (again without harm when already done): a test root CA, trusted through
-# Mono's user store as a real CA is on Windows; a localhost certificate for the download server; code-signing
-# certificates for CN=GarveTo and CN=OtherSigner; the stand-in checker, built and served from out/www signed by
-# GarveTo, by OtherSigner (other/) and unsigned (unsigned/); and LanmeLio.exe in out/app with the local config.
+# Prepares the stand-ins in stubs/out (again without harm when already done): a test root CA, named with the time it
+# was made so that an older root in the store is not taken for it, trusted through Mono's user store as a real CA
+# is on Windows; a localhost certificate for the download server; code-signing certificates for CN=GarveTo and
+# CN=OtherSigner; the stand-in checker, built and served from out/www signed by GarveTo, by OtherSigner (other/)
+# and unsigned (unsigned/); and LanmeLio.exe in out/app with the local config.
 set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p out/www/other out/www/unsigned out/app
 
-[ -f out/ca.crt ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=NortaRa Test Root" \
+[ -f out/ca.crt ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=NortaRa Test Root $(date +%s)" \
     -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
     -keyout out/ca.key -out out/ca.crt 2>/dev/null
 cert-sync --quiet --user out/ca.crt
