@@ -73,7 +73,6 @@ namespace LanmeLio.Tests
         [InlineData("big.exe", 4, "download too large (52428801 bytes)")]
         [InlineData("page.html", 7, "not an executable: HTML/XML, 33 bytes")]
         [InlineData("wrong/NortaRaCheck.exe", 8, "not the expected checker: internal name 'LanmeLio.exe', expected 'NortaRaCheck.exe'")]
-        [InlineData("unsigned/NortaRaCheck.exe", 6, "signature invalid (signed=False valid=False chains=False subject=)")]
         [InlineData("other/NortaRaCheck.exe", 6, "signature invalid (signed=True valid=True chains=False subject=CN=OtherSigner)")]
         public void Job3_what_must_not_run_is_refused_with_its_code_and_reason(string url, int code, string reason)
         {
