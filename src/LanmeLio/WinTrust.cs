@@ -78,12 +78,19 @@ namespace LanmeLio
                 using (var chain = new X509Chain())
                 {
                     chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;   // as WinVerifyTrust with WTD_REVOKE_NONE
+                    chain.ChainPolicy.ExtraStore.AddRange(cms.Certificates);           // intermediates carried in the signature
                     if (!chain.Build(cert))
                     {
                         info.Note = "certificate chain does not build to a trusted root: "
                             + String.Join(", ", chain.ChainStatus.Select(s => s.Status.ToString()));
                         return info;
                     }
+                }
+                var usage = cert.Extensions.OfType<X509EnhancedKeyUsageExtension>().FirstOrDefault();
+                if (usage != null && usage.EnhancedKeyUsages["1.3.6.1.5.5.7.3.3"] == null)   // no code signing usage
+                {
+                    info.Note = "certificate is not valid for code signing";
+                    return info;
                 }
                 string name = cert.GetNameInfo(X509NameType.SimpleName, false);
                 if (!String.Equals(name, expectedSigner, StringComparison.Ordinal))

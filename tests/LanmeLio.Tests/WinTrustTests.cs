@@ -24,6 +24,7 @@ namespace LanmeLio.Tests
         [InlineData("page.html", false, false, false, "not a signed PE file")]
         [InlineData("changed", true, false, false, "changed after signing")]
         [InlineData("other/NortaRaCheck.exe", true, true, false, "signed by 'OtherSigner', expected 'GarveTo'")]
+        [InlineData("noncode/NortaRaCheck.exe", true, true, false, "not valid for code signing")]
         public void Files_that_are_not_signed_by_the_expected_signer_say_why(string file, bool signed, bool valid, bool chains, string note)
         {
             string path = Path.Combine(standIns.Www, file);
