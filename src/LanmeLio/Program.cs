@@ -49,20 +49,20 @@ namespace LanmeLio
                     Log("Invoked: " + args.Length + " unrecognised argument(s)");   // shape only, never the contents
                     return Fail(2, "bad arguments (expected -u <payload> [-h <sha256>])", null);
                 }
-                string u = parsed.ContainsKey("u") ? parsed["u"].Trim() : null;            // the encrypted launch payload
+                string payload = parsed.ContainsKey("u") ? parsed["u"].Trim() : null;      // the encrypted launch payload
                 string expectedSha = parsed.ContainsKey("h") ? parsed["h"].Trim() : null;   // optional hash pin
                 string bareRid = parsed.ContainsKey("r") ? parsed["r"] : null;             // run id
                 RunId = SanitiseRunId(bareRid);
-                Log("Invoked: -u <" + (u == null ? 0 : u.Length) + " chars> -h " + (expectedSha ?? "-"));   // shape only
+                Log("Invoked: -u <" + (payload == null ? 0 : payload.Length) + " chars> -h " + (expectedSha ?? "-"));   // shape only
                 LogEnvironment();
-                if (String.IsNullOrEmpty(u))
+                if (String.IsNullOrEmpty(payload))
                 {
                     return Fail(2, "missing -u (encrypted launch payload)", null);
                 }
 
-                string rid;
-                string url = LaunchPayload.GetDownloadUrl(u, out rid);
-                if (url == null) return Fail(2, "bad launch payload: " + rid, null);
+                string reason;
+                string url = LaunchPayload.GetDownloadUrl(payload, out reason);
+                if (url == null) return Fail(2, "bad launch payload: " + reason, null);
                 Log("Download URL: " + StripQuery(url));
                 Uri dl;
                 if (!Uri.TryCreate(url, UriKind.Absolute, out dl)) return Fail(2, "u is not a valid URL", null);
