@@ -294,12 +294,12 @@ namespace LanmeLio
             while (true)
             {
                 if (!signalled) signalled = IsSignalled(ready);
-                var ready2 = ProbeChecker();
-                if (ready2 != Readiness.None)
+                var readiness = ProbeChecker();
+                if (readiness != Readiness.None)
                 {
                     waitedMs = sw.ElapsedMilliseconds;
                     if (!signalled) signalled = IsSignalled(ready);   // one last look on the way out
-                    return ready2;
+                    return readiness;
                 }
                 // The checker has exited: stop waiting.
                 try { if (child.HasExited) { waitedMs = sw.ElapsedMilliseconds; if (!signalled) signalled = IsSignalled(ready); return Readiness.None; } }
