@@ -392,7 +392,7 @@ namespace LanmeLio
             }
         }
 
-        // Copies a run folder's diagnostics to %TEMP%\HPReady before the folder goes.
+        // Copies a run folder's diagnostics to %TEMP%\NortaRa before the folder goes.
         static void PreserveOldRunLogs(string dir, string folderName)
         {
             try
@@ -426,7 +426,7 @@ namespace LanmeLio
                 req.AllowAutoRedirect = false;   // every hop is re-checked against the allow-list above
                 req.Timeout = DownloadTimeoutMs;
                 req.ReadWriteTimeout = DownloadTimeoutMs;
-                req.UserAgent = "LanmeLio/" + typeof(Program).Assembly.GetName().Version;
+                req.UserAgent = "LanmeLio/" + AppVersion;
 
                 HttpWebResponse resp;
                 try { resp = (HttpWebResponse)req.GetResponse(); }
