@@ -23,7 +23,7 @@ namespace LanmeLio.Tests
         }
 
         [Fact]
-        public void Job1_launches_the_checker_through_a_redirect_and_confirms_the_run_id()
+        public void Launches_the_checker_through_a_redirect_and_confirms_the_run_id()
         {
             Launch run = RunFor(standIns.Url("hop.exe"), "job1");
             Assert.True(run.ExitCode == 0, run.Log);
@@ -35,7 +35,7 @@ namespace LanmeLio.Tests
         }
 
         [Fact]
-        public void Job2_a_pinned_hash_is_checked()
+        public void A_pinned_hash_is_checked()
         {
             string sha;
             using (var hash = SHA256.Create())
@@ -56,7 +56,7 @@ namespace LanmeLio.Tests
         [InlineData("-u", "REJECT(2): bad arguments (expected -u <payload> [-h <sha256>])")]
         [InlineData("-x y", "REJECT(2): bad arguments")]
         [InlineData("-r x -u not*base64", "REJECT(2): bad launch payload: payload is not base64")]
-        public void Job3_bad_arguments_and_payloads_exit_2(string args, string expected)
+        public void Bad_arguments_and_payloads_exit_2(string args, string expected)
         {
             Launch run = standIns.Run(args.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
             Assert.Equal(2, run.ExitCode);
@@ -74,7 +74,7 @@ namespace LanmeLio.Tests
         [InlineData("page.html", 7, "not an executable: HTML/XML, 33 bytes")]
         [InlineData("wrong/NortaRaCheck.exe", 8, "not the expected checker: internal name 'LanmeLio.exe', expected 'NortaRaCheck.exe'")]
         [InlineData("other/NortaRaCheck.exe", 6, "signature invalid (signed=True valid=True chains=False subject=CN=OtherSigner)")]
-        public void Job3_what_must_not_run_is_refused_with_its_code_and_reason(string url, int code, string reason)
+        public void What_must_not_run_is_refused_with_its_code_and_reason(string url, int code, string reason)
         {
             Launch run = RunFor(url.Contains("://") ? url : standIns.Url(url), "refused");
             Assert.True(code == run.ExitCode, run.Log);
@@ -89,7 +89,7 @@ namespace LanmeLio.Tests
         [InlineData(0, 9, "REJECT(9): checker exited after")]
         [InlineData(409, 11, "REJECT(11): port 8777 is held by a checker from a different run (run id mismatch after")]
         [InlineData(200, 0, "did not confirm the run id - expected for a checker older than 1.2.1.0.")]
-        public void Job4_a_checker_that_does_not_come_up_is_reported(int heldWith, int code, string expected)
+        public void A_checker_that_does_not_come_up_is_reported(int heldWith, int code, string expected)
         {
             var held = new TcpListener(IPAddress.Loopback, StandIns.CheckerPort);
             var http = new HttpListener();
@@ -120,7 +120,7 @@ namespace LanmeLio.Tests
         }
 
         [Fact]
-        public void Job4_a_checker_that_never_answers_is_stopped()
+        public void A_checker_that_never_answers_is_stopped()
         {
             Launch run = standIns.RunWith(new Dictionary<string, string> { { "HP.WebSocketPort", StandIns.FreePort().ToString() }, { "HP.ListenerProbeMs", "1500" } },
                 "-u", StandIns.Payload(standIns.Url("NortaRaCheck.exe")), "-r", "silent");
@@ -131,7 +131,7 @@ namespace LanmeLio.Tests
         }
 
         [Fact]
-        public void Job5_logs_the_bootstrap_log_and_old_run_folders_are_kept_tidy()
+        public void Logs_are_pruned_and_rotated_and_old_run_folders_removed_with_their_logs_kept()
         {
             var run = new Launch();
             string temp = Path.Combine(run.Temp, "NortaRa"), old = Path.Combine(run.Data, "NortaRa", new string('a', 32));
@@ -162,7 +162,7 @@ namespace LanmeLio.Tests
         }
 
         [Fact]
-        public void Job6_settings_come_from_the_config_and_the_shipped_one_keeps_the_production_defaults()
+        public void Settings_come_from_the_config_and_the_shipped_one_keeps_the_production_defaults()
         {
             string shipped = File.ReadAllText(Path.Combine(standIns.Stubs, "..", "src", "LanmeLio", "App.config"));
             Launch production = standIns.RunIn(new Launch(), shipped, "-u", StandIns.Payload(standIns.Url("NortaRaCheck.exe")));
